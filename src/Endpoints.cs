@@ -1,16 +1,18 @@
 using System;
+using System.Configuration;
 
 namespace Selletec.ErpLink.Fortnox
 {
     /// <summary>
     /// Relative endpoint names resolve against these hosts; the trailing slash on each host is
-    /// needed to keep its last path segment.
+    /// needed to keep its last path segment. The appSettings keys "Fortnox.AuthenticationHost" and
+    /// "Fortnox.ApiHost" replace them, e.g. to talk to a stand-in.
     /// </summary>
     public class Endpoints
     {
-        public static Uri AuthenticationHost => new Uri("https://apps.fortnox.se/oauth-v1/");
+        public static Uri AuthenticationHost => new Uri(ConfigurationManager.AppSettings["Fortnox.AuthenticationHost"] ?? "https://apps.fortnox.se/oauth-v1/");
 
-        public static Uri ApiHost => new Uri("https://api.fortnox.se/3/");
+        public static Uri ApiHost => new Uri(ConfigurationManager.AppSettings["Fortnox.ApiHost"] ?? "https://api.fortnox.se/3/");
 
         public static string Token => "token";
 

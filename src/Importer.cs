@@ -318,7 +318,7 @@ namespace Selletec.ErpLink.Fortnox
                 _log.Info("Getting article. [ArticleNumber: \"" + articleNumber + "\"]");
 
                 // The article number is URL-encoded because it forms part of the request path.
-                var result = _client.GetJson(Endpoints.Articles + "/" + System.Web.HttpUtility.UrlEncode(articleNumber), null).AsObject()["Article"];
+                var result = _client.GetJson(Endpoints.Articles + "/" + System.Web.HttpUtility.UrlEncode(articleNumber)).AsObject()["Article"];
                 var manufacturerArticleNumber = result.Value<string>("ManufacturerArticleNumber");
                 if (brandSku.Equals(manufacturerArticleNumber, StringComparison.OrdinalIgnoreCase))
                 {

@@ -103,7 +103,7 @@ namespace Selletec.ErpLink.Fortnox.Import
 
             // The first request is sent without a page parameter; its MetaInformation supplies the
             // page count used for the remaining pages.
-            var response = _client.GetJson(Endpoints.Articles, null).AsObject();
+            var response = _client.GetJson(Endpoints.Articles).AsObject();
 
             var rspInfo = GetResponseInfo(response);
             _log.Info($"Response info. [ProductsCount: \"{rspInfo.Item1}\" PageCount: \"{rspInfo.Item2}\"]");
@@ -167,7 +167,7 @@ namespace Selletec.ErpLink.Fortnox.Import
         {
             _log.Info("Loading customers for export");
 
-            var response = _client.GetJson(Endpoints.Customers, null).AsObject();
+            var response = _client.GetJson(Endpoints.Customers).AsObject();
 
             // Customers follow the same paging and pause scheme as products.
             var rspInfo = GetResponseInfo(response);
@@ -224,7 +224,7 @@ namespace Selletec.ErpLink.Fortnox.Import
             // The record number is URL-encoded because it becomes a path segment of the detail
             // request.
             var number = HttpUtility.UrlEncode(articleItem["ArticleNumber"].ToString());
-            var product = (JToken)_client.GetJson($"{Endpoints.Articles}/{number}", null).AsObject()["Article"];
+            var product = (JToken)_client.GetJson($"{Endpoints.Articles}/{number}").AsObject()["Article"];
             // The element order here fixes the child order of each Product in the output file.
             return new XElement("Product",
                 GetItemElement("ArticleNumber", product),
@@ -248,7 +248,7 @@ namespace Selletec.ErpLink.Fortnox.Import
         private XElement CreateCustomerXml(JToken customerItem)
         {
             var number = HttpUtility.UrlEncode(customerItem["CustomerNumber"].ToString());
-            var customer = (JToken)_client.GetJson($"{Endpoints.Customers}/{number}", null).AsObject()["Customer"];
+            var customer = (JToken)_client.GetJson($"{Endpoints.Customers}/{number}").AsObject()["Customer"];
             // Email is listed twice, so each Customer element contains two identical Email
             // children.
             return new XElement("Customer",
