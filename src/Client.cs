@@ -98,7 +98,8 @@ namespace Selletec.ErpLink.Fortnox
             return response.Validate(HttpStatusCode.OK).AsObject();
         }
         
-        public Response GetJson(string path, Dictionary<string, string> parameters = null)
+        /// <param name="validate">false returns the response whatever its status.</param>
+        public Response GetJson(string path, Dictionary<string, string> parameters = null, bool validate = true)
         {
             if (string.IsNullOrEmpty(path)) throw new ArgumentNullException(nameof(path));
             
@@ -107,7 +108,7 @@ namespace Selletec.ErpLink.Fortnox
             Response response = SendRequest(request);
 
             WriteLog(HttpMethod.Get, request.RequestUri.PathAndQuery, null, response, false);
-            return response.Validate(HttpStatusCode.OK);
+            return validate ? response.Validate(HttpStatusCode.OK) : response;
         }
 
         /// <summary>

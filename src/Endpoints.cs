@@ -10,9 +10,13 @@ namespace Selletec.ErpLink.Fortnox
     /// </summary>
     public class Endpoints
     {
-        public static Uri AuthenticationHost => new Uri(ConfigurationManager.AppSettings["Fortnox.AuthenticationHost"] ?? "https://apps.fortnox.se/oauth-v1/");
+        // Read once: under Mono, the first use of System.Web's HttpUtility hides the appSettings.
+        private static readonly string _authenticationHost = ConfigurationManager.AppSettings["Fortnox.AuthenticationHost"] ?? "https://apps.fortnox.se/oauth-v1/";
+        private static readonly string _apiHost = ConfigurationManager.AppSettings["Fortnox.ApiHost"] ?? "https://api.fortnox.se/3/";
 
-        public static Uri ApiHost => new Uri(ConfigurationManager.AppSettings["Fortnox.ApiHost"] ?? "https://api.fortnox.se/3/");
+        public static Uri AuthenticationHost => new Uri(_authenticationHost);
+
+        public static Uri ApiHost => new Uri(_apiHost);
 
         public static string Token => "token";
 

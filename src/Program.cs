@@ -109,7 +109,7 @@ namespace Selletec.ErpLink.Fortnox
             _log.Info($"Validating token by getting customer list.");
             using (var client = new Client(settings, token))
             {
-                Response response = client.GetJson(Endpoints.Customers);
+                Response response = client.GetJson(Endpoints.Customers, validate: false);
 
                 if (response.StatusCode == HttpStatusCode.OK) return true;
                 if (response.StatusCode == HttpStatusCode.Unauthorized) return false;

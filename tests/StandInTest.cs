@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Web;
+using Newtonsoft.Json;
+using Selletec.ErpLink.Contracts;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Selletec.ErpLink.Fortnox.Tests
+{
+    /// <summary>
+    /// Starts the stand-ins in stubs/ for one test, on the ports that App.config and the settings
+    /// name, and runs the program in a folder of the test's own.
+    /// </summary>
+    public abstract class StandInTest : IDisposable
+    {
+        protected const string ServiceUrl = "http://127.0.0.1:8081/";
+
+        private readonly List<Process> _standIns = new List<Process>();
+        private readonly string _previousDirectory = Environment.CurrentDirectory;
+        private readonly TextWriter _previousOut = Console.Out;
+
+        protected StandInTest()
+        {
+            string stubs = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs);
+            StartStandIn(Path.Combine(stubs, "stubs", "fortnox.py"), $"--port {Endpoints.ApiHost.Port} --client-id client --client-secret secret --authorization-code code --page-size 2");
+
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        }
+
+        protected StringWriter Output { get; } = new StringWriter();
+
+        protected void WriteSettings(string clientId, string uploadHandlerName = "")
+        {
+            File.WriteAllText("settings.json", JsonConvert.SerializeObject(new
+            {
+                Account = new { ClientId = clientId, ClientSecret = "secret", AuthorizationCode = "code" },
+                ServiceUrl,
+                Export = new { UploadHandlerName = uploadHandlerName }
+            }));
+        }
+
+        /// <summary>
+        /// Runs the program as Main does, with input as what is typed at its prompts.
+        /// </summary>
+        protected int Run(string input, params string[] args)
+        {
+            Console.SetOut(Output);
+            Console.SetIn(new StringReader(input));
+            return new Program().Start(ImportProgram.Fortnox, args, true);
+        }
+
+        protected TokenContainer ReadToken() => JsonConvert.DeserializeObject<TokenContainer>(File.ReadAllText("token.json"));
+
+        /// <summary>
+        /// Follows the link that "credentials" prints, as the browser does, and returns the code.
+        /// </summary>
+        protected string ObtainAuthorizationCode()
+        {
+            Uri link = new Authorization(new AccountSettings { ClientId = "client" }).GetUrlToObtainAuthorizationCode();
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                Uri location = client.GetAsync(link).Result.Headers.Location;
+                return HttpUtility.ParseQueryString(location.Query)["code"];
+            }
+        }
+
+        private void StartStandIn(string script, string arguments)
+        {
+            var process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {arguments}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            _standIns.Add(process);
+            process.BeginErrorReadLine();
+            process.StandardOutput.ReadLine(); // it says that it listens
+        }
+
+        public void Dispose()
+        {
+            foreach (Process process in _standIns)
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+
+            Console.SetOut(_previousOut);
+            Environment.CurrentDirectory = _previousDirectory;
+            Environment.ExitCode = 0;
+        }
+    }
+}
