@@ -5,6 +5,7 @@ using System.IO;
 using System.Net.Http;
 using System.Web;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Selletec.ErpLink.Contracts;
 using Xunit;
 
@@ -26,12 +27,16 @@ namespace Selletec.ErpLink.Fortnox.Tests
 
         protected StandInTest()
         {
-            string stubs = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs);
-            StartStandIn(Path.Combine(stubs, "stubs", "fortnox.py"), $"--port {Endpoints.ApiHost.Port} --client-id client --client-secret secret --authorization-code code --page-size 2");
+            StartStandIn("fortnox.py", $"--port {Endpoints.ApiHost.Port} --client-id client --client-secret secret --authorization-code code --page-size 2");
+            StartStandIn("service.py", $"--port {new Uri(ServiceUrl).Port}");
 
             Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
         }
+
+        /// <summary>
+        /// The repository's root folder, which holds stubs/ and samples/.
+        /// </summary>
+        protected static string Root { get; } = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
 
         protected StringWriter Output { get; } = new StringWriter();
 
@@ -70,9 +75,25 @@ namespace Selletec.ErpLink.Fortnox.Tests
             }
         }
 
+        /// <summary>
+        /// A client of the stand-in with the token that the program stored, to set up and read back
+        /// what the tests need.
+        /// </summary>
+        protected Client ApiClient() => new Client(new AccountSettings { ClientSecret = "secret" }, ReadToken().AccessToken);
+
+        protected JObject ReadFromService(string path)
+        {
+            using (var client = new HttpClient())
+            {
+                return JObject.Parse(client.GetStringAsync(ServiceUrl + path).Result);
+            }
+        }
+
+        private static string FindRoot(string folder) => Directory.Exists(Path.Combine(folder, "stubs")) ? folder : FindRoot(Path.GetDirectoryName(folder));
+
         private void StartStandIn(string script, string arguments)
         {
-            var process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" {arguments}")
+            var process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", script)}\" {arguments}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
