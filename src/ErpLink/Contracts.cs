@@ -1,4 +1,6 @@
+using System.IO;
 using System.Xml.Linq;
+using Selletec.ErpLink.Http;
 
 namespace Selletec.ErpLink.Contracts
 {
@@ -34,11 +36,16 @@ namespace Selletec.ErpLink.Contracts
     public static class ExportQueryExtension
     {
         /// <summary>
-        /// Writes the document to fileName in the working directory.
+        /// Writes the document to fileName in the working directory and, when uploadHandlerName is
+        /// set, hands the file to that upload handler of the shop's service.
         /// </summary>
         public static void SaveFile(this ExportQuery query, XElement document, string fileName, string uploadHandlerName)
         {
             document.Save(fileName);
+            if (!string.IsNullOrEmpty(uploadHandlerName))
+            {
+                ServiceAgent.Current.UploadFile(uploadHandlerName, fileName, File.ReadAllText(fileName));
+            }
         }
     }
 }

@@ -33,6 +33,14 @@ namespace Selletec.ErpLink.Http
         }
 
         /// <summary>
+        /// Hands an exported file to the service's upload handler of that name.
+        /// </summary>
+        public void UploadFile(string uploadHandlerName, string fileName, string content)
+        {
+            Put($"uploads/{Uri.EscapeDataString(uploadHandlerName)}/{Uri.EscapeDataString(fileName)}", new { uploadHandlerName, fileName, content });
+        }
+
+        /// <summary>
         /// Throws when the service refuses the request.
         /// </summary>
         private void Put(string path, object data)
