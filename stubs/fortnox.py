@@ -52,6 +52,8 @@ class State:
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps connections open, as HttpClient expects
+
     def do_GET(self):
         self.handle_request()
 

@@ -14,6 +14,8 @@ DOCUMENTS = {}
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps connections open, as HttpClient expects
+
     def do_PUT(self):
         body = self.rfile.read(int(self.headers.get("Content-Length") or 0))
         try:

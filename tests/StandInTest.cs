@@ -24,13 +24,14 @@ namespace Selletec.ErpLink.Fortnox.Tests
         private readonly List<Process> _standIns = new List<Process>();
         private readonly string _previousDirectory = Environment.CurrentDirectory;
         private readonly TextWriter _previousOut = Console.Out;
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
         protected StandInTest()
         {
             StartStandIn("fortnox.py", $"--port {Endpoints.ApiHost.Port} --client-id client --client-secret secret --authorization-code code --page-size 2");
             StartStandIn("service.py", $"--port {new Uri(ServiceUrl).Port}");
 
-            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            Environment.CurrentDirectory = Directory.CreateDirectory(_folder).FullName;
         }
 
         /// <summary>
@@ -114,6 +115,7 @@ namespace Selletec.ErpLink.Fortnox.Tests
 
             Console.SetOut(_previousOut);
             Environment.CurrentDirectory = _previousDirectory;
+            Directory.Delete(_folder, true);
             Environment.ExitCode = 0;
         }
     }
