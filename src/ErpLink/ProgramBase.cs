@@ -71,33 +71,38 @@ namespace Selletec.ErpLink.Contracts
         private void Import(string[] files)
         {
             IImporter importer = CreateJsonImporter(Settings);
-            var session = importer as ISession;
-            session?.Open();
-            try
+            InSession(importer, () =>
             {
                 foreach (string file in files)
                 {
                     string orderNumber = importer.Import(File.ReadAllText(file));
                     Console.WriteLine(orderNumber == null ? $"{file}: skipped" : $"{file}: order {orderNumber}");
                 }
-            }
-            finally
-            {
-                session?.Close();
-            }
+            });
         }
 
         private void Export(string[] queries)
         {
             IExporter exporter = CreateExporter(Settings.Export);
-            var session = exporter as ISession;
-            session?.Open();
-            try
+            InSession(exporter, () =>
             {
                 foreach (string query in queries)
                 {
                     exporter.Export(new ExportQuery { Name = query });
                 }
+            });
+        }
+
+        /// <summary>
+        /// Opens the importer or exporter around the work when it is an ISession.
+        /// </summary>
+        private static void InSession(object worker, Action work)
+        {
+            var session = worker as ISession;
+            session?.Open();
+            try
+            {
+                work();
             }
             finally
             {
