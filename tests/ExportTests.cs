@@ -17,7 +17,7 @@ namespace Selletec.ErpLink.Fortnox.Tests
         private void ImportSampleOrder(string uploadHandlerName = "")
         {
             WriteSettings("", uploadHandlerName);
-            Assert.Equal(0, Run("", "import", Path.Combine(Root, "samples", "order.json")));
+            Assert.Equal(0, Run("", "import", SampleOrder));
         }
 
         [Fact]

@@ -7,7 +7,7 @@ namespace Selletec.ErpLink.Fortnox.Tests
 {
     public class ImportTests : StandInTest
     {
-        private readonly JObject _order = JObject.Parse(File.ReadAllText(Path.Combine(Root, "samples", "order.json")));
+        private readonly JObject _order = JObject.Parse(File.ReadAllText(SampleOrder));
 
         public ImportTests()
         {

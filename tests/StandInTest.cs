@@ -39,6 +39,11 @@ namespace Selletec.ErpLink.Fortnox.Tests
         /// </summary>
         protected static string Root { get; } = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
 
+        /// <summary>
+        /// The README's example order.
+        /// </summary>
+        protected static string SampleOrder { get; } = Path.Combine(Root, "samples", "order.json");
+
         protected StringWriter Output { get; } = new StringWriter();
 
         protected void WriteSettings(string clientId, string uploadHandlerName = "")
