@@ -87,9 +87,9 @@ namespace Selletec.ErpLink.Fortnox
             string jsonString = JsonConvert.SerializeObject(data);
             var content = new StringContent(jsonString, Encoding.UTF8, "application/json");
 
-            // The key is URL-encoded so article numbers or codes with reserved characters stay one
+            // The key is escaped so article numbers or codes with reserved characters stay one
             // path segment.
-            var request = CreateRequest(HttpMethod.Put, $"{path}/{HttpUtility.UrlEncode(key)}", content); 
+            var request = CreateRequest(HttpMethod.Put, $"{path}/{Uri.EscapeDataString(key)}", content); 
             var response = SendRequest(request);
 
             // Logged after sending, unlike SendJson, so the log order differs between the two.
@@ -119,7 +119,7 @@ namespace Selletec.ErpLink.Fortnox
         {
             if (string.IsNullOrEmpty(key)) return null;
             
-            HttpRequestMessage request = CreateRequest(HttpMethod.Get, $"{path}/{HttpUtility.UrlEncode(key)}", null);
+            HttpRequestMessage request = CreateRequest(HttpMethod.Get, $"{path}/{Uri.EscapeDataString(key)}", null);
             Response response = SendRequest(request);
 
             WriteLog(HttpMethod.Get, request.RequestUri.PathAndQuery, null, response, false);

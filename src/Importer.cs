@@ -317,8 +317,8 @@ namespace Selletec.ErpLink.Fortnox
                 var articleNumber = articlesItem.Value<string>("ArticleNumber");
                 _log.Info("Getting article. [ArticleNumber: \"" + articleNumber + "\"]");
 
-                // The article number is URL-encoded because it forms part of the request path.
-                var result = _client.GetJson(Endpoints.Articles + "/" + System.Web.HttpUtility.UrlEncode(articleNumber)).AsObject()["Article"];
+                // The article number is escaped because it forms part of the request path.
+                var result = _client.GetJson(Endpoints.Articles + "/" + Uri.EscapeDataString(articleNumber)).AsObject()["Article"];
                 var manufacturerArticleNumber = result.Value<string>("ManufacturerArticleNumber");
                 if (brandSku.Equals(manufacturerArticleNumber, StringComparison.OrdinalIgnoreCase))
                 {

@@ -26,13 +26,13 @@ namespace Selletec.ErpLink.Fortnox.Tests
             ImportSampleOrder();
             using (Client client = ApiClient())
             {
-                client.CreateObject(Endpoints.Articles, JObject.Parse("{ \"Article\": { \"ArticleNumber\": \"A-3\", \"Manufacturer\": \"Lerverk\", \"VAT\": 25 } }"));
+                client.CreateObject(Endpoints.Articles, JObject.Parse("{ \"Article\": { \"ArticleNumber\": \"A 3\", \"Manufacturer\": \"Lerverk\", \"VAT\": 25 } }"));
             }
 
             Assert.Equal(0, Run("", "export", "products"));
 
             XElement[] products = XElement.Load("products.xml").Elements("Product").ToArray();
-            Assert.Equal(new[] { "1", "2", "A-3" }, products.Select(product => (string)product.Element("ArticleNumber")));
+            Assert.Equal(new[] { "1", "2", "A 3" }, products.Select(product => (string)product.Element("ArticleNumber")));
             Assert.Equal(new[]
             {
                 "ArticleNumber", "Active", "Manufacturer", "ManufacturerArticleNumber", "PurchasePrice", "SalesPrice", "FreightCost", "OtherCost",
@@ -49,7 +49,7 @@ namespace Selletec.ErpLink.Fortnox.Tests
             ImportSampleOrder("customers-handler");
             using (Client client = ApiClient())
             {
-                client.CreateObject(Endpoints.Customers, JObject.Parse("{ \"Customer\": { \"Name\": \"Olle Ek\", \"City\": \"Malmö\" } }"));
+                client.CreateObject(Endpoints.Customers, JObject.Parse("{ \"Customer\": { \"CustomerNumber\": \"K 1\", \"Name\": \"Olle Ek\", \"City\": \"Malmö\" } }"));
             }
 
             Assert.Equal(0, Run("", "export", "customers"));
@@ -57,6 +57,7 @@ namespace Selletec.ErpLink.Fortnox.Tests
             XElement[] customers = XElement.Load("customers.xml").Elements("Customer").ToArray();
             Assert.Equal(new[] { "Anna Berg", "Olle Ek" }, customers.Select(customer => (string)customer.Element("Name")));
             Assert.Equal("Malmö", (string)customers[1].Element("City"));
+            Assert.Equal("K 1", (string)customers[1].Element("CustomerNumber"));
             Assert.Equal(File.ReadAllText("customers.xml"), (string)ReadFromService("uploads/customers-handler/customers.xml")["content"]);
         }
 

@@ -221,9 +221,8 @@ namespace Selletec.ErpLink.Fortnox.Import
         /// ************************************************************************
         private XElement CreateProductXml(JToken articleItem)
         {
-            // The record number is URL-encoded because it becomes a path segment of the detail
-            // request.
-            var number = HttpUtility.UrlEncode(articleItem["ArticleNumber"].ToString());
+            // The record number is escaped because it becomes a path segment of the detail request.
+            var number = Uri.EscapeDataString(articleItem["ArticleNumber"].ToString());
             var product = (JToken)_client.GetJson($"{Endpoints.Articles}/{number}").AsObject()["Article"];
             // The element order here fixes the child order of each Product in the output file.
             return new XElement("Product",
@@ -247,7 +246,7 @@ namespace Selletec.ErpLink.Fortnox.Import
         /// ************************************************************************
         private XElement CreateCustomerXml(JToken customerItem)
         {
-            var number = HttpUtility.UrlEncode(customerItem["CustomerNumber"].ToString());
+            var number = Uri.EscapeDataString(customerItem["CustomerNumber"].ToString());
             var customer = (JToken)_client.GetJson($"{Endpoints.Customers}/{number}").AsObject()["Customer"];
             // Email is listed twice, so each Customer element contains two identical Email
             // children.
