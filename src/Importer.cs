@@ -193,7 +193,7 @@ namespace Selletec.ErpLink.Fortnox
 
             // The number is saved back only for customers created in this run; a customer found by
             // stored number is already linked.
-            if (string.IsNullOrWhiteSpace(storedCustomerNumber))
+            if (storedCustomerNumber != _context.CustomerCode)
             {
                 SaveCustomerNumber(contactId, _context.CustomerCode);
             }

@@ -45,6 +45,16 @@ namespace Selletec.ErpLink.Fortnox.Tests
         }
 
         [Fact]
+        public void CustomerNotFoundByStoredNumberIsCreatedAndItsNumberSaved()
+        {
+            _order["customerNumber"] = "9";
+
+            Assert.Equal(0, Import(_order));
+
+            Assert.Equal("1", (string)ReadFromService("contacts/contact-1/customer-number")["customerNumber"]);
+        }
+
+        [Fact]
         public void ImportedOrderIsSkippedUnchanged_UpdatedChanged_LeftCancelledOrInvoiced()
         {
             Import(_order);
