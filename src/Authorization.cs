@@ -166,9 +166,9 @@ namespace Selletec.ErpLink.Fortnox
 
                 JObject jObject = JObject.Parse(content);
 
-                // The container is changed before validation, so a response without tokens leaves
-                // it in memory with empty values even though nothing is stored.
-                _tokenContainer.AccessTokenExpiration = DateTime.Now.AddSeconds((int)jObject["expires_in"] - TOKEN_EXPIRATION_CORRECTION);
+                // The tokens are changed before validation, so a response without them leaves them
+                // empty in memory; the expiry is moved only after the check, so such tokens are
+                // never taken as valid.
                 _tokenContainer.AccessToken = (string)jObject["access_token"];
                 _tokenContainer.RefreshToken = (string)jObject["refresh_token"];
 
@@ -177,6 +177,8 @@ namespace Selletec.ErpLink.Fortnox
                 
                 if (string.IsNullOrWhiteSpace(_tokenContainer.RefreshToken))
                     throw new ErpLinkException("RefreshToken not found at response.");
+
+                _tokenContainer.AccessTokenExpiration = DateTime.Now.AddSeconds((int)jObject["expires_in"] - TOKEN_EXPIRATION_CORRECTION);
 
                 // The service returns a new refresh token, so it is written straight away; losing
                 // it means going through ObtainCredentials again.
