@@ -171,8 +171,7 @@ namespace Selletec.ErpLink.Fortnox
             }
 
             // Resolving a "?..." reference keeps the path and replaces any query already in it.
-            uri = new Uri(uri, stringBuilder.ToString());
-            return uri;
+            return new Uri(uri, stringBuilder.ToString());
         }
         
         private Response SendRequest(HttpRequestMessage request, bool addAuthHeaders = true)

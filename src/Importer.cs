@@ -427,9 +427,7 @@ namespace Selletec.ErpLink.Fortnox
                 return null;
             }
 
-            dynamic result = _client.GetJson(Endpoints.Orders, documentNumber);
-            JToken order = result;
-            return order;
+            return (JToken)_client.GetJson(Endpoints.Orders, documentNumber);
         }
 
         private void ProcessOrderArticles(JToken data)
@@ -534,8 +532,7 @@ namespace Selletec.ErpLink.Fortnox
 
         private static string GetContactId(JObject data)
         {
-            var contactId = data["flags"]?.Value<string>("saveCustomer");
-            return contactId;
+            return data["flags"]?.Value<string>("saveCustomer");
         }
     }
 }

@@ -130,9 +130,8 @@ namespace Selletec.ErpLink.Fortnox
             {
 #pragma warning disable 612
                 dynamic result = client.GenerateToken();
-                string token = (string)result.Authorization.AccessToken;
+                return (string)result.Authorization.AccessToken;
 #pragma warning restore 612
-                return token;
             }
         }
 

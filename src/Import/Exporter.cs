@@ -119,7 +119,7 @@ namespace Selletec.ErpLink.Fortnox.Import
                 // service's rate limit.
                 Thread.Sleep((int)_requestTimeout.TotalMilliseconds);
                 _log.Info($"Processing page {page}");
-                response = _client.GetJson($"{Endpoints.Articles}", new Dictionary<string, string>
+                response = _client.GetJson(Endpoints.Articles, new Dictionary<string, string>
                 {
                     { "page",  page.ToString(CultureInfo.InvariantCulture) }
                 }).AsObject();
@@ -180,7 +180,7 @@ namespace Selletec.ErpLink.Fortnox.Import
             {
                 Thread.Sleep((int)_requestTimeout.TotalMilliseconds);
                 _log.Info($"Processing page {page}");
-                response = _client.GetJson($"{Endpoints.Customers}", new Dictionary<string, string>
+                response = _client.GetJson(Endpoints.Customers, new Dictionary<string, string>
                 {
                     { "page",  page.ToString(CultureInfo.InvariantCulture) }
                 }).AsObject();
@@ -223,7 +223,7 @@ namespace Selletec.ErpLink.Fortnox.Import
         {
             // The record number is escaped because it becomes a path segment of the detail request.
             var number = Uri.EscapeDataString(articleItem["ArticleNumber"].ToString());
-            var product = (JToken)_client.GetJson($"{Endpoints.Articles}/{number}").AsObject()["Article"];
+            var product = _client.GetJson($"{Endpoints.Articles}/{number}").AsObject()["Article"];
             // The element order here fixes the child order of each Product in the output file.
             return new XElement("Product",
                 GetItemElement("ArticleNumber", product),
@@ -247,7 +247,7 @@ namespace Selletec.ErpLink.Fortnox.Import
         private XElement CreateCustomerXml(JToken customerItem)
         {
             var number = Uri.EscapeDataString(customerItem["CustomerNumber"].ToString());
-            var customer = (JToken)_client.GetJson($"{Endpoints.Customers}/{number}").AsObject()["Customer"];
+            var customer = _client.GetJson($"{Endpoints.Customers}/{number}").AsObject()["Customer"];
             // Email is listed twice, so each Customer element contains two identical Email
             // children.
             return new XElement("Customer",
