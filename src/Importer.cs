@@ -356,11 +356,11 @@ namespace Selletec.ErpLink.Fortnox
                 // The order is sent twice: first with an empty OrderRows array, then in full, so
                 // the stored rows end up being exactly the rows in the import rather than a merge
                 // with the old ones. Dropping the first call may leave stale rows on the order.
-                var clearedOrdeRows = orderData.DeepClone()["Order"];
+                var clearedOrder = orderData.DeepClone()["Order"];
 
-                clearedOrdeRows["OrderRows"] = new JArray();
+                clearedOrder["OrderRows"] = new JArray();
 
-                _client.UpdateObject(Endpoints.Orders, new JObject(clearedOrdeRows.Parent),
+                _client.UpdateObject(Endpoints.Orders, new JObject(clearedOrder.Parent),
                     fortnoxOrderNumber);
 
                 _client.UpdateObject(Endpoints.Orders, new JObject(orderData["Order"].Parent),
@@ -403,10 +403,10 @@ namespace Selletec.ErpLink.Fortnox
                 var currentRow = currentOrderRows[i];
 
                 var existedArticleNumber = existedRow.Value<string>("ArticleNumber");
-                var currentArticleNumer = currentRow.Value<string>("ArticleNumber");
+                var currentArticleNumber = currentRow.Value<string>("ArticleNumber");
 
                 // If both rows are articles, row 'Description' field would be ignored
-                if (string.IsNullOrWhiteSpace(existedArticleNumber) || string.IsNullOrWhiteSpace(currentArticleNumer))
+                if (string.IsNullOrWhiteSpace(existedArticleNumber) || string.IsNullOrWhiteSpace(currentArticleNumber))
                 {
                     var existedDescription = existedRow.Value<string>("Description");
                     var currentDescription = currentRow.Value<string>("Description");
