@@ -117,7 +117,7 @@ namespace Selletec.ErpLink.Fortnox.Import
             {
                 // A 20 second pause precedes every list request after the first to stay within the
                 // service's rate limit.
-                Thread.Sleep((int)_requestTimeout.TotalMilliseconds);
+                Thread.Sleep((int)_requestPause.TotalMilliseconds);
                 _log.Info($"Processing page {page}");
                 response = _client.GetJson(Endpoints.Articles, new Dictionary<string, string>
                 {
@@ -129,7 +129,7 @@ namespace Selletec.ErpLink.Fortnox.Import
 
             // The pause after the last page keeps a later export in the same session from hitting
             // the limit straight away.
-            Thread.Sleep((int)_requestTimeout.TotalMilliseconds);
+            Thread.Sleep((int)_requestPause.TotalMilliseconds);
 
             return result;
         }
@@ -149,12 +149,12 @@ namespace Selletec.ErpLink.Fortnox.Import
                 {
                     if (_logLevel == LogLevel.Verbose)
                     {
-                        _log.Debug($"Request failed, will be retried after timeout in {_requestTimeout.TotalSeconds} seconds");
+                        _log.Debug($"Request failed, will be retried after timeout in {_requestPause.TotalSeconds} seconds");
                     }
 
                     // Throttling gets exactly one retry after a 20 second wait; if the retry is
                     // also throttled, the HttpException propagates and the whole export fails.
-                    Thread.Sleep((int)_requestTimeout.TotalMilliseconds);
+                    Thread.Sleep((int)_requestPause.TotalMilliseconds);
                     result.Add(CreateProductXml(item));
                 }
             }
@@ -178,7 +178,7 @@ namespace Selletec.ErpLink.Fortnox.Import
 
             for (var page = 2; page <= rspInfo.Item2; page++)
             {
-                Thread.Sleep((int)_requestTimeout.TotalMilliseconds);
+                Thread.Sleep((int)_requestPause.TotalMilliseconds);
                 _log.Info($"Processing page {page}");
                 response = _client.GetJson(Endpoints.Customers, new Dictionary<string, string>
                 {
@@ -188,7 +188,7 @@ namespace Selletec.ErpLink.Fortnox.Import
                 result.AddRange(ConvertCustomersResponseToList(response));
             }
 
-            Thread.Sleep((int)_requestTimeout.TotalMilliseconds);
+            Thread.Sleep((int)_requestPause.TotalMilliseconds);
 
             return result;
         }
@@ -206,11 +206,11 @@ namespace Selletec.ErpLink.Fortnox.Import
                 {
                     if (_logLevel == LogLevel.Verbose)
                     {
-                        _log.Debug($"Request failed, will be retried after timeout in {_requestTimeout.TotalSeconds} seconds");
+                        _log.Debug($"Request failed, will be retried after timeout in {_requestPause.TotalSeconds} seconds");
                     }
 
                     // One retry only, as for products; a second throttle aborts the export.
-                    Thread.Sleep((int)_requestTimeout.TotalMilliseconds);
+                    Thread.Sleep((int)_requestPause.TotalMilliseconds);
                     result.Add(CreateCustomerXml(item));
                 }
             }
@@ -314,7 +314,7 @@ namespace Selletec.ErpLink.Fortnox.Import
         /// At 20 seconds per pause, a list of 3 pages with 100 entries each waits about 40 seconds
         /// between pages plus 20 more at the end, not counting retries.
         /// </summary>
-        private static readonly TimeSpan _requestTimeout = TimeSpan.FromSeconds(20);
+        private static readonly TimeSpan _requestPause = TimeSpan.FromSeconds(20);
         private readonly LogLevel _logLevel;
 
         #endregion Private Fields ###
